@@ -73,8 +73,10 @@ public static class Host
 
     private static GameObject Target() => s_target ? s_target : throw new ArgumentException("Nothing is built; use build NAME first");
 
-    private static string Item(string name) =>
-        ZNetScene.instance.GetPrefab(name)?.GetComponent<ItemDrop>() ? name : throw new ArgumentException("No item named " + name);
+    private static void CheckItem(string name)
+    {
+        if (!ZNetScene.instance.GetPrefab(name)?.GetComponent<ItemDrop>()) throw new ArgumentException("No item named " + name);
+    }
 
     private static string Cost(Piece.Requirement[] requirements) => string.Join(", ", requirements.Select(r => r.m_amount + " " + r.m_resItem.name));
 
@@ -114,7 +116,7 @@ public static class Host
 
     private static void Add(string name)
     {
-        Item(name);
+        CheckItem(name);
         var station = Target().GetComponent<CookingStation>();
         if (station && station.m_fuelItem && station.m_fuelItem.name == name) station.RPC_AddFuel(Player);
         else if (station) station.RPC_AddItem(Player, name);

@@ -20,7 +20,6 @@ namespace UnityEngine
         public Object() { s_live.Add(this); }
         public virtual string name { get => m_name; set => m_name = value; }
         public static implicit operator bool(Object o) => o is not null && !o.m_destroyed;
-        public override string ToString() => name;
 
         internal static IEnumerable<T> Live<T>() => s_live.OfType<T>().ToArray();
 
@@ -304,7 +303,6 @@ namespace UnityEngine
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
 
     public struct Quaternion
@@ -447,7 +445,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => m_values[property] = value;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
@@ -467,8 +464,7 @@ namespace UnityEngine
         public MainModule main { get; private set; } = new();
         public EmissionModule emission { get; private set; } = new();
         public ShapeModule shape { get; private set; } = new();
-        public bool isPlaying { get; private set; } = true;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear }
