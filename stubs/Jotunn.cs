@@ -157,7 +157,7 @@ namespace Jotunn.Managers
         {
             string name = customItem.ItemPrefab.name;
             var requirements = RequirementConfig.Resolve(customItem.Config.Requirements);
-            if (Items.ContainsKey(name) || PrefabManager.Instance.GetPrefab(name) || requirements == null) return false;
+            if (PrefabManager.Instance.GetPrefab(name) || requirements == null) return false;
             var config = customItem.Config;
             if (requirements.Length > 0)
             {
@@ -199,7 +199,7 @@ namespace Jotunn.Managers
             var config = customPiece.Config;
             var requirements = RequirementConfig.Resolve(config.Requirements);
             var table = PrefabManager.Instance.GetPrefab(config.PieceTable)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces;
-            if (Pieces.ContainsKey(name) || PrefabManager.Instance.GetPrefab(name) || requirements == null || !table) return false;
+            if (PrefabManager.Instance.GetPrefab(name) || requirements == null || !table) return false;
             customPiece.Piece.m_category = config.Category;
             customPiece.Piece.m_craftingStation = PrefabManager.Station(config.CraftingStation);
             customPiece.Piece.m_resources = requirements;
