@@ -30,11 +30,11 @@ namespace TelnoRo
         public void Tick()
         {
             if (!View || !View.IsValid()) return;
-            var workbench = Station;
+            var cookingStation = Station;
             var zdo = View.GetZDO();
             if (Owner)
             {
-                float elapsed = (float)Delta.Invoke(workbench, null);
+                float elapsed = (float)Delta.Invoke(cookingStation, null);
                 var items = new string[6];
                 var progress = new float[6];
                 // The same "slot" + i key stores both the item name (string) and its cook progress
@@ -46,7 +46,7 @@ namespace TelnoRo
                 // left to burn leaves the ZDO and effects untouched.
                 if (consumed > 0)
                 {
-                    FuelSet.Invoke(workbench, new object[] { coal });
+                    FuelSet.Invoke(cookingStation, new object[] { coal });
                     for (int i = 0; i < 6; i++)
                     {
                         string previous = zdo.GetString("slot" + i);
@@ -58,16 +58,16 @@ namespace TelnoRo
                         // slot does not respawn it every frame.
                         if (previous != items[i])
                         {
-                            if (items[i] == "SGC_Mtsvadi") workbench.m_doneEffect.Create(workbench.m_slots[i].position, Quaternion.identity);
-                            else if (items[i] == "Coal") workbench.m_overcookedEffect.Create(workbench.m_slots[i].position, Quaternion.identity);
+                            if (items[i] == "SGC_Mtsvadi") cookingStation.m_doneEffect.Create(cookingStation.m_slots[i].position, Quaternion.identity);
+                            else if (items[i] == "Coal") cookingStation.m_overcookedEffect.Create(cookingStation.m_slots[i].position, Quaternion.identity);
                         }
                     }
                 }
             }
-            Visual.Invoke(workbench, new object[] { Fuel > 0 });
-            for (int i = 0; i < workbench.m_slots.Length; i++)
+            Visual.Invoke(cookingStation, new object[] { Fuel > 0 });
+            for (int i = 0; i < cookingStation.m_slots.Length; i++)
             {
-                var audio = workbench.m_slots[i].GetComponent<AudioSource>();
+                var audio = cookingStation.m_slots[i].GetComponent<AudioSource>();
                 if (audio && audio.isActiveAndEnabled)
                 {
                     // Only raw skewers sizzle; cooked or burnt slots fall silent even while coal
@@ -78,7 +78,7 @@ namespace TelnoRo
                     else if (!sizzling && audio.isPlaying) audio.Stop();
                 }
             }
-            if (workbench.m_addFoodSwitch) workbench.m_addFoodSwitch.m_hoverText = (string)Hover.Invoke(workbench, null);
+            if (cookingStation.m_addFoodSwitch) cookingStation.m_addFoodSwitch.m_hoverText = (string)Hover.Invoke(cookingStation, null);
         }
 
         public string StatusText()
@@ -103,9 +103,9 @@ namespace TelnoRo
         {
             private static bool Prefix(CookingStation __instance)
             {
-                var workbench = __instance.GetComponent<Makali>();
-                if (!workbench) return true;
-                workbench.Tick();
+                var makali = __instance.GetComponent<Makali>();
+                if (!makali) return true;
+                makali.Tick();
                 // Skipping the original stops vanilla timing from cooking or burning items a
                 // second time.
                 return false;
@@ -127,8 +127,8 @@ namespace TelnoRo
         {
             private static void Postfix(CookingStation __instance, ref string __result)
             {
-                var workbench = __instance.GetComponent<Makali>();
-                if (workbench) __result += workbench.StatusText();
+                var makali = __instance.GetComponent<Makali>();
+                if (makali) __result += makali.StatusText();
             }
         }
 
@@ -145,18 +145,18 @@ namespace TelnoRo
 
             private static bool Prefix(CookingStation __instance, System.Reflection.MethodBase __originalMethod, object[] __args)
             {
-                var workbench = __instance.GetComponent<Makali>();
-                if (!workbench) return true;
+                var makali = __instance.GetComponent<Makali>();
+                if (!makali) return true;
                 // Non-owners drop the call without running the original, so only the owner's ZDO
                 // is mutated.
-                if (!workbench.Owner) return false;
+                if (!makali.Owner) return false;
                 // Brings progress up to date before the addition so new fuel or a new skewer is
                 // not credited with time that already passed.
-                workbench.Tick();
+                makali.Tick();
                 if (__originalMethod.Name == "RPC_AddFuel")
                 {
                     // Above 9 coal the added piece is spawned back out rather than consumed.
-                    if (workbench.Fuel > 9f) { workbench.Refund("Coal"); return false; }
+                    if (makali.Fuel > 9f) { makali.Refund("Coal"); return false; }
                 }
                 else if (__originalMethod.Name == "RPC_AddItem")
                 {
@@ -165,8 +165,8 @@ namespace TelnoRo
                     if ((string)__args[1] != "SGC_MtsvadiRaw") return false;
                     bool free = false;
                     for (int i = 0; i < 6; i++)
-                        if (workbench.View.GetZDO().GetString("slot" + i) == "") free = true;
-                    if (!free) { workbench.Refund("SGC_MtsvadiRaw"); return false; }
+                        if (makali.View.GetZDO().GetString("slot" + i) == "") free = true;
+                    if (!free) { makali.Refund("SGC_MtsvadiRaw"); return false; }
                 }
                 return true;
             }
