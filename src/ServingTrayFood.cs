@@ -27,7 +27,7 @@ namespace TelnoRo
             // dropped or held item keeps its own look.
             var placed = !GetComponentInParent<ItemDrop>();
             foreach (var group in GetComponentsInChildren<LODGroup>(true)) group.enabled = placed;
-            foreach (var mesh in GetComponentsInChildren<Renderer>(true)) mesh.enabled = placed;
+            foreach (var renderer in GetComponentsInChildren<Renderer>(true)) renderer.enabled = placed;
         }
     }
 
@@ -98,8 +98,8 @@ namespace TelnoRo
         [HarmonyPatch(typeof(Fermenter), "GetStatus")]
         private static class DurationPatch
         {
-            private static System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> Transpiler(
-                System.Collections.Generic.IEnumerable<HarmonyLib.CodeInstruction> instructions)
+            private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
+                System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
             {
                 var field = AccessTools.Field(typeof(Fermenter), "m_fermentationDuration");
                 var replacement = AccessTools.Method(typeof(Shoti), "FermentationDuration");
