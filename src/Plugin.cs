@@ -43,8 +43,8 @@ public sealed class Plugin : BaseUnityPlugin
 
             // The visual lives under the "attach" child created by the item builders. Only when
             // that child is absent does the LOD go on the prefab root.
-            Transform deliberateRoot = prefab.transform.Find("attach");
-            GameObject visual = deliberateRoot ? deliberateRoot.gameObject : prefab;
+            Transform attach = prefab.transform.Find("attach");
+            GameObject visual = attach ? attach.gameObject : prefab;
             Renderer[] renderers = visual.GetComponentsInChildren<MeshRenderer>(true)
                 .Where(r => r.enabled && r.gameObject.activeSelf).Cast<Renderer>().ToArray();
             // Throwing here aborts the rest of registration through the catch in RegisterItems, so
@@ -148,7 +148,7 @@ public sealed class Plugin : BaseUnityPlugin
         station.m_moveObjectWhileCooking = false;
         station.m_fireCheckPoints = Array.Empty<Transform>();
         station.m_conversion = new List<CookingStation.ItemConversion> {
-            new CookingStation.ItemConversion { m_from = raw, m_to = cooked, m_cookTime = 45f } };
+            new CookingStation.ItemConversion { m_from = raw, m_to = cooked, m_cookTime = MakaliTiming.CookSeconds } };
         station.m_incompatibleItems = new List<CookingStation.ItemMessage>();
         station.m_donePS = Array.Empty<ParticleSystem>();
         station.m_burntPS = Array.Empty<ParticleSystem>();
@@ -398,20 +398,20 @@ public sealed class Plugin : BaseUnityPlugin
         Rigidbody body = prefab.GetComponent<Rigidbody>(); if (body) body.mass = shared.m_weight;
         // Headless instances stop here. Collider and scale are set, but there is no renderer,
         // material or icon.
-        if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return item;
+        if (!HasGraphics) return item;
         if (!material) throw new InvalidOperationException("RawMeat has no mesh material to clone.");
         attach.AddComponent<MeshFilter>().sharedMesh = mesh;
-        var material2 = new Material(material); material2.name = id + "_Material";
+        var foodMaterial = new Material(material); foodMaterial.name = id + "_Material";
         string texture = food ? "Khinkali_BaseColor.png" : "MincedMeat_BaseColor.png";
-        var texture2 = LoadTexture(texture, true);
-        material2.mainTexture = texture2; material2.mainTextureScale = Vector2.one; material2.mainTextureOffset = Vector2.zero;
-        if (material2.HasProperty("_Color")) material2.SetColor("_Color", Color.white);
-        if (material2.HasProperty("_BumpMap")) material2.SetTexture("_BumpMap", null);
-        if (material2.HasProperty("_MetallicGlossMap")) material2.SetTexture("_MetallicGlossMap", null);
-        if (material2.HasProperty("_Metallic")) material2.SetFloat("_Metallic", 0f);
-        if (material2.HasProperty("_Glossiness")) material2.SetFloat("_Glossiness", .12f);
-        material2.DisableKeyword("_NORMALMAP"); material2.DisableKeyword("_METALLICGLOSSMAP");
-        attach.AddComponent<MeshRenderer>().sharedMaterial = material2;
+        var baseColor = LoadTexture(texture, true);
+        foodMaterial.mainTexture = baseColor; foodMaterial.mainTextureScale = Vector2.one; foodMaterial.mainTextureOffset = Vector2.zero;
+        if (foodMaterial.HasProperty("_Color")) foodMaterial.SetColor("_Color", Color.white);
+        if (foodMaterial.HasProperty("_BumpMap")) foodMaterial.SetTexture("_BumpMap", null);
+        if (foodMaterial.HasProperty("_MetallicGlossMap")) foodMaterial.SetTexture("_MetallicGlossMap", null);
+        if (foodMaterial.HasProperty("_Metallic")) foodMaterial.SetFloat("_Metallic", 0f);
+        if (foodMaterial.HasProperty("_Glossiness")) foodMaterial.SetFloat("_Glossiness", .12f);
+        foodMaterial.DisableKeyword("_NORMALMAP"); foodMaterial.DisableKeyword("_METALLICGLOSSMAP");
+        attach.AddComponent<MeshRenderer>().sharedMaterial = foodMaterial;
         var icon = LoadTexture(id + ".png", false);
         shared.m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, icon.width, icon.height), new Vector2(.5f, .5f)) };
         return item;
@@ -501,9 +501,9 @@ public sealed class Plugin : BaseUnityPlugin
             if (!food.GetComponent<ServingTrayFood>()) food.AddComponent<ServingTrayFood>();
             if (!item.m_pieceDisabledObj)
             {
-                Transform feedback = food.GetComponentsInChildren<Transform>(true)
+                Transform sparkles = food.GetComponentsInChildren<Transform>(true)
                     .FirstOrDefault(p => p.name.IndexOf("ItemSparkles", StringComparison.OrdinalIgnoreCase) >= 0);
-                if (feedback) item.m_pieceDisabledObj = feedback.gameObject;
+                if (sparkles) item.m_pieceDisabledObj = sparkles.gameObject;
             }
             // The check keeps the tray's piece list free of duplicates if this runs again.
             if (!table.m_pieces.Contains(food)) table.m_pieces.Add(food);
